@@ -28,9 +28,9 @@ public class ServiceHelperTests
         Assert.Equal("Keyboard right", helper.DevList[1].name);
         Assert.Equal(240, helper.DevList[1].hue);
         Assert.True(helper.DevList[1].hashue2);
-        Assert.Equal(new[] { "AacDevice", "Keyboard", "Mouse" }, helper.SyncList.Select(s => s.name));
-        Assert.Equal(new[] { 0, 1, 2 }, helper.SyncList.Select(s => s.order));
-        Assert.Equal(new[] { "AacDevice", "Keyboard" }, InGroup(helper));
+        Assert.Equal(new[] { "Keyboard", "AacDevice", "Mouse" }, helper.SyncList.Select(s => s.name));
+        Assert.Equal(new[] { 1, 0, 2 }, helper.SyncList.Select(s => s.order));
+        Assert.Equal(new[] { "Keyboard", "AacDevice" }, InGroup(helper));
     }
 
     [Fact]
@@ -78,7 +78,7 @@ public class ServiceHelperTests
 
         helper.SyncSwitch(true);
         helper.SendSyncList();
-        Assert.Equal(new[] { "AacDevice", "Keyboard", "Mouse" }, InGroup(helper));
+        Assert.Equal(new[] { "Keyboard", "AacDevice", "Mouse" }, InGroup(helper));
 
         helper.SyncSwitch(false);
         helper.SyncListChanged = true;
