@@ -109,10 +109,11 @@ namespace GalviTec
         {
             int percentRemaining = -1;
 
-            ManagementObjectSearcher searcher =
+            using ManagementObjectSearcher searcher =
                         new ManagementObjectSearcher("Select * FROM Win32_Battery");
+            using ManagementObjectCollection batteries = searcher.Get();
 
-            foreach (ManagementObject share in searcher.Get())
+            foreach (ManagementObject share in batteries)
             {
                 foreach (PropertyData prop in share.Properties)
                 {
@@ -120,12 +121,13 @@ namespace GalviTec
                     {
                         int value;
                         Console.WriteLine("estimate power");
-                        if (Int32.TryParse(prop.Value.ToString(), out value))
+                        if (Int32.TryParse(Convert.ToString(prop.Value), out value))
                         {
                             percentRemaining = value;
                         }
                     }
                 }
+                share.Dispose();
             }
 
             return percentRemaining;

@@ -330,14 +330,14 @@ namespace GalviTec
             }
 
             // get led data
-            foreach (var led in root.Descendants("device").First(c => (string)c.Attribute("key") == "Group").Descendants("led"))
+            foreach (var led in root.Descendants("device").Where(c => (string)c.Attribute("key") == "Group").Descendants("led"))
             {
                 foreach (var dlist in DevList)
                 {
                     if (led.Attribute("key").Value == dlist.id)
                     {
                         dlist.color = Int32.Parse(led.Element("color").Value);
-                        dlist.hue = float.Parse(led.Element("hue").Value);
+                        dlist.hue = Convert.ToDouble(led.Element("hue").Value);
                         dlist.saturation = Convert.ToDouble(led.Element("saturation").Value);
                         dlist.lightness = Convert.ToDouble(led.Element("lightness").Value);
                         dlist.hue2 = Convert.ToDouble(led.Element("hue2").Value);

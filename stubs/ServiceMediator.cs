@@ -39,13 +39,13 @@ namespace AsRogAuraServiceLib
         }
 
         /// <summary>
-        /// A device keyed Group with each led's key and locationname.
+        /// A device keyed Group with each led's key and locationname; no Group device without leds.
         /// </summary>
         public string QueryAllDeviceCap
         {
             get
             {
-                return new XElement("root",
+                return new XElement("root", !state.Elements("led").Any() ? null :
                     new XElement("device", new XAttribute("key", "Group"),
                         state.Elements("led").Select(led => new XElement("led",
                             new XAttribute("key", (string)led.Attribute("key")),
@@ -55,7 +55,7 @@ namespace AsRogAuraServiceLib
 
         /// <summary>
         /// The connected devices with their order, those in the sync group, and the Group device's
-        /// current profile and led values.
+        /// current profile and led values, when there are leds.
         /// </summary>
         public string QueryAllDeviceStatus
         {
@@ -67,7 +67,7 @@ namespace AsRogAuraServiceLib
                         new XAttribute("key", (string)d.Attribute("key")), (string)d.Attribute("order"))),
                     devices.Where(d => (string)d.Attribute("ingroup") == "1").Select(d =>
                         new XElement("ingroupdevice", new XAttribute("key", (string)d.Attribute("key")))),
-                    new XElement("device", new XAttribute("key", "Group"),
+                    !state.Elements("led").Any() ? null : new XElement("device", new XAttribute("key", "Group"),
                         new XElement("isenabled", (string)state.Attribute("isenabled")),
                         new XElement("mode", new XAttribute("key", (string)state.Attribute("mode"))),
                         state.Elements("led").Select(led => new XElement("led",

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -31,6 +32,21 @@ public class ServiceHelperTests
         Assert.Equal(new[] { "Keyboard", "AacDevice", "Mouse" }, helper.SyncList.Select(s => s.name));
         Assert.Equal(new[] { 1, 0, 2 }, helper.SyncList.Select(s => s.order));
         Assert.Equal(new[] { "Keyboard", "AacDevice" }, InGroup(helper));
+
+        // A service with no leds reports no Group device.
+        File.WriteAllText("no-leds.xml", "<devices><device key=\"Mouse\" order=\"0\" ingroup=\"1\" /></devices>");
+        Environment.SetEnvironmentVariable(ServiceMediator.DevicesVariable, Path.GetFullPath("no-leds.xml"));
+        try
+        {
+            var empty = new ServiceHelper();
+            Assert.Empty(empty.DevList);
+            Assert.Equal(new[] { "Mouse" }, InGroup(empty));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(ServiceMediator.DevicesVariable, null);
+            helper.RescanDevice();
+        }
     }
 
     [Fact]
