@@ -1,8 +1,6 @@
 using System;
 using System.Text;
 using System.Runtime.InteropServices;
-using System.Net.NetworkInformation;
-using System.Security.Principal;
 
 
 namespace GalviTec

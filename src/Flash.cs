@@ -117,7 +117,7 @@ namespace GalviTec
             {
                 foreach (PropertyData prop in share.Properties)
                 {
-                    if (String.Format("{0}", prop.Name) == "EstimatedChargeRemaining")
+                    if (prop.Name == "EstimatedChargeRemaining")
                     {
                         int value;
                         Console.WriteLine("estimate power");

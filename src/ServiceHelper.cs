@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
-using System.Windows;
 
 namespace GalviTec
 {
@@ -29,7 +28,6 @@ namespace GalviTec
                 SyncListChanged = false;
             }
 
-            XDocument xmlDocument = new XDocument();
             XElement xmlRoot = new XElement("root",
                 new XElement("header", header),
                 new XElement("version", version),
@@ -106,15 +104,15 @@ namespace GalviTec
 
                 // hashue2 is written as 0 or 1, the same form QueryStatus parses back.
                 XElement device_Led = new XElement("led",
-                                    new XAttribute("key", (string)DevList[idx].id),
-                                    new XElement("color", (int)DevList[idx].color),
-                                    new XElement("hue", (double)DevList[idx].hue),
-                                    new XElement("saturation", (double)DevList[idx].saturation),
-                                    new XElement("lightness", (double)DevList[idx].lightness),
-                                    new XElement("speed", (int)(DevList[idx].speed)),
-                                    new XElement("direction", (int)DevList[idx].direction),
-                                    new XElement("hashue2", Convert.ToInt32((bool)DevList[idx].hashue2)),
-                                    new XElement("hue2", (double)DevList[idx].hue2));
+                                    new XAttribute("key", DevList[idx].id),
+                                    new XElement("color", DevList[idx].color),
+                                    new XElement("hue", DevList[idx].hue),
+                                    new XElement("saturation", DevList[idx].saturation),
+                                    new XElement("lightness", DevList[idx].lightness),
+                                    new XElement("speed", DevList[idx].speed),
+                                    new XElement("direction", DevList[idx].direction),
+                                    new XElement("hashue2", Convert.ToInt32(DevList[idx].hashue2)),
+                                    new XElement("hue2", DevList[idx].hue2));
 
                 xmlNode.Add(device_Led);
             }    
@@ -137,7 +135,6 @@ namespace GalviTec
             var header = "BRIVERIA_AURA";
             var funcid = 7; // Sync
 
-            XDocument xmlDocument = new XDocument();
             XElement xmlRoot = new XElement("root",
                 new XElement("header", header),
                 new XElement("version", version),
@@ -309,7 +306,7 @@ namespace GalviTec
             // sees it empty.
             SyncList.Clear();
             // Each connecteddevice's text must parse as a 16-bit integer, or this throws.
-            SyncList = root.Descendants("connecteddevice").Select(node => new SyncInfo //resemble k-v
+            SyncList = root.Descendants("connecteddevice").Select(node => new SyncInfo
             {
                 name = (string)node.Attribute("key"),
                 order = Convert.ToInt16(node.Value),
