@@ -60,7 +60,7 @@ namespace GalviTec
 
         [DllImport("OEM_Library.dll", CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.LPStr)]
-        public static extern void OEM_GetFWConfig(byte[] kbtype);
+        public static extern void OEM_GetFWConfig(byte[] fwconfig);
 
         [DllImport("OEM_Library.dll", CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.LPStr)]

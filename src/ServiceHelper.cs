@@ -49,13 +49,13 @@ namespace GalviTec
 
             XElement xmlNode = xmlRoot.Element("device").Element("scene").Element("mode");
             xmlNode.Add(new XElement("effect_path_order"));
-            XElement xmlNode2 = xmlNode.Element("effect_path_order");
+            XElement pathOrder = xmlNode.Element("effect_path_order");
             int order = 0;
 
             // The host always gets order 0. Other SyncList entries are numbered from 1 in list
             // order, skipping the host so it never appears twice. Example: [A, AacDevice, B] gives
             // AacDevice=0, A=1, B=2.
-            xmlNode2.Add(new XElement("order", new XAttribute("key", getHostName()), 0));
+            pathOrder.Add(new XElement("order", new XAttribute("key", getHostName()), 0));
 
             // Order and key name
             foreach (SyncInfo dlist in SyncList)
@@ -63,7 +63,7 @@ namespace GalviTec
                 if (dlist.name != getHostName())
                 {
                     order++;
-                    xmlNode2.Add(new XElement("order", new XAttribute("key", dlist.name), order));
+                    pathOrder.Add(new XElement("order", new XAttribute("key", dlist.name), order));
                 }
             }
 
@@ -117,13 +117,13 @@ namespace GalviTec
                 xmlNode.Add(device_Led);
             }    
 
-            string CreateProfile_ = xmlRoot.ToString();
-            CreateProfile_ = CreateProfile_.Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?>", "");
+            string profile = xmlRoot.ToString();
+            profile = profile.Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?>", "");
 
             // Also writes the profile to CreateXML.xml in the current working directory, replacing
             // any earlier file.
             xmlRoot.Save("CreateXML.xml");
-            ctrl["L"] = CreateProfile_;
+            ctrl["L"] = profile;
         }
 
         /// <summary>
@@ -156,9 +156,9 @@ namespace GalviTec
                 xmlNode.Add(device);
             }
 
-            string SendSyncList = xmlRoot.ToString().Replace("<?xml version=\"1.0\" encoding=\"utf - 8\"?>", "");
-            if (SendSyncList != null)
-                ctrl["L"] = SendSyncList;
+            string syncList = xmlRoot.ToString().Replace("<?xml version=\"1.0\" encoding=\"utf - 8\"?>", "");
+            if (syncList != null)
+                ctrl["L"] = syncList;
         }
         /// <summary>
         /// name matches the service's device key, order comes from the connecteddevice text, and
