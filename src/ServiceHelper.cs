@@ -223,9 +223,9 @@ namespace GalviTec
 
         public bool SyncListChanged;
 
-        //
-        // Summary:
-        //     constructor.
+        /// <summary>
+        /// Constructor.
+        /// </summary>
         public ServiceHelper()
         {
             if (DevList == null)
@@ -252,9 +252,9 @@ namespace GalviTec
             this.effect_speed = 0;
         }
 
-        //
-        // Summary:
-        //     Get capabilities XML from ArmourCrate Service.
+        /// <summary>
+        /// Get capabilities XML from ArmourCrate Service.
+        /// </summary>
         public bool QueryCap()
         {
             // Cleared first, so an empty or rootless reply leaves DevList empty. XDocument.Parse
@@ -284,9 +284,9 @@ namespace GalviTec
             return true;
         }
 
-        //
-        // Summary:
-        //     Get status XML from ArmourCrate Service.
+        /// <summary>
+        /// Get status XML from ArmourCrate Service.
+        /// </summary>
         public bool QueryStatus()
         {
             string res = ctrl.QueryAllDeviceStatus;
@@ -348,9 +348,9 @@ namespace GalviTec
             return true;
         }
 
-        //
-        // Summary:
-        //     Re-scan all Aura Devices.
+        /// <summary>
+        /// Re-scan all Aura Devices.
+        /// </summary>
         public void RescanDevice()
         {
             // funcid 8 with resetall on Mainboard carries its own version 1.0, not the version
@@ -365,9 +365,9 @@ namespace GalviTec
             QueryStatus();
         }
 
-        //
-        // Summary:
-        //     Stop ArmourCrate Service
+        /// <summary>
+        /// Stop ArmourCrate Service
+        /// </summary>
         public void FreezeService()
         {
             StringBuilder sb = new StringBuilder();
@@ -377,9 +377,9 @@ namespace GalviTec
             ctrl["1"] = sb.ToString();
         }
 
-        //
-        // Summary:
-        //     Master switch Sync different devices(except host) on demand.
+        /// <summary>
+        /// Master switch Sync different devices(except host) on demand.
+        /// </summary>
         public void SyncSwitch(bool isSync)
         {
             // Changes flags locally only. Nothing reaches the service until SendSyncList runs
